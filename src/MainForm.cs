@@ -849,11 +849,21 @@ namespace WeatherAlarmApp
                 return RunElevatedAndReadResult(mode);
             }
 
+            string message;
+            bool ok = RunTaskOperation(mode, out message);
+            ShowResult(ok, message);
+            return ok;
+        }
+
+        /// <summary>
+        /// The task operation itself, done here or by the elevated copy (Program.Main).
+        /// </summary>
+        internal static bool RunTaskOperation(string mode, out string message)
+        {
             // Reads the config from disk, not from the controls, so callers must save first. The
             // elevated copy receives only the mode string.
             AppConfig cfg = AppConfig.Load();
             bool ok;
-            string message;
             switch (mode)
             {
                 case "--install-tasks":
@@ -876,7 +886,6 @@ namespace WeatherAlarmApp
                     message = "未知操作：" + mode;
                     break;
             }
-            ShowResult(ok, message);
             return ok;
         }
 

@@ -103,14 +103,24 @@ namespace WeatherAlarmApp
             return m;
         }
 
+        /// <summary>
+        /// The WEATHERALARMAPP_API environment variable, such as http://127.0.0.1:8765, stands in
+        /// for both API hosts; unset, the real host is used.
+        /// </summary>
+        private static string ApiBase(string realHost)
+        {
+            string api = Environment.GetEnvironmentVariable("WEATHERALARMAPP_API");
+            return String.IsNullOrEmpty(api) ? realHost : api.TrimEnd('/');
+        }
+
         public static WeatherSnapshot GetMorningWeather(AppConfig cfg)
         {
             if (cfg == null) throw new ArgumentNullException("cfg");
             string url = String.Format(CultureInfo.InvariantCulture,
-                "https://api.open-meteo.com/v1/forecast?latitude={0}&longitude={1}" +
+                "{2}/v1/forecast?latitude={0}&longitude={1}" +
                 "&hourly=weather_code,temperature_2m,precipitation,rain,snowfall,precipitation_probability" +
                 "&timezone=auto&forecast_days=2",
-                cfg.Latitude, cfg.Longitude);
+                cfg.Latitude, cfg.Longitude, ApiBase("https://api.open-meteo.com"));
 
             string json = null;
             const int maxAttempts = 2;
@@ -246,7 +256,7 @@ namespace WeatherAlarmApp
 
             // The name is trimmed and escaped. At most 8 results are asked for, with names in
             // Chinese.
-            string url = "https://geocoding-api.open-meteo.com/v1/search?name=" +
+            string url = ApiBase("https://geocoding-api.open-meteo.com") + "/v1/search?name=" +
                 Uri.EscapeDataString(keyword.Trim()) + "&count=8&language=zh&format=json";
             string json = HttpGet(url, 15000);
             JavaScriptSerializer js = new JavaScriptSerializer();
