@@ -90,7 +90,7 @@ namespace WeatherAlarmApp
             this.AutoScaleDimensions = new SizeF(96f, 96f);
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.Font = uiFont;
-            ClientSize = new Size(640, 640);
+            ClientSize = new Size(640, 670);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
@@ -240,6 +240,8 @@ namespace WeatherAlarmApp
 
             lblRegionInfo = CreateLabel(group, "", 12, 84, 592, 18, new Font(uiFont.FontFamily, 8f), GrayText);
             lblRegionInfo.AutoSize = false;
+            // Mono keeps the size that AutoSize gave the empty label; .NET restores the one above.
+            lblRegionInfo.Size = new Size(592, 18);
         }
 
         private void BuildRuleGroup()
@@ -376,7 +378,7 @@ namespace WeatherAlarmApp
         private void BuildStatus()
         {
             lblStatus = new Label();
-            lblStatus.SetBounds(12, 590, 616, 46);
+            lblStatus.SetBounds(12, 590, 616, 76);
             lblStatus.AutoSize = false;
             lblStatus.BackColor = Color.FromArgb(248, 250, 252);
             lblStatus.BorderStyle = BorderStyle.FixedSingle;

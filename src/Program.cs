@@ -42,7 +42,10 @@ namespace WeatherAlarmApp
                 case "--disable-tasks":
                 case "--disable-legacy":
                     string message;
-                    bool ok = MainForm.RunTaskOperation(args[0], out message);
+                    bool ok;
+                    // A failed task query throws; it is reported like any other failure.
+                    try { ok = MainForm.RunTaskOperation(args[0], out message); }
+                    catch (Exception ex) { ok = false; message = ex.Message; }
                     // "status|operation|message", as RunElevatedAndReadResult reads it.
                     File.WriteAllText(AppConfig.ResultPath, (ok ? "OK" : "FAIL") + "|" + args[0] + "|" + message, new UTF8Encoding(false));
                     return ok ? 0 : 1;
