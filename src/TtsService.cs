@@ -58,7 +58,6 @@ namespace WeatherAlarmApp
         private static SpeechSynthesizer CreateSynthesizer()
         {
             SpeechSynthesizer synth = new SpeechSynthesizer();
-            synth.SetOutputToDefaultAudioDevice();
             VoiceInfo voice = FindChineseVoice(synth);
             if (voice != null)
             {

@@ -42,10 +42,6 @@ namespace System.Speech.Synthesis
             voice = Mandarin;
         }
 
-        public void SetOutputToDefaultAudioDevice()
-        {
-        }
-
         /// <summary>
         /// Speaks synchronously. With SPEECH_STUB_DIR set, the speech goes to the next numbered
         /// .wav there, beside a .txt with the text; otherwise to the sound device.
