@@ -194,7 +194,7 @@ namespace WeatherAlarmApp
             {
                 string name = row[0];
                 if (name.IndexOf("WeatherAlarm", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                if (name.StartsWith(TaskFolder, StringComparison.OrdinalIgnoreCase) && Array.IndexOf(Roles, name.Substring(TaskFolder.Length).ToLowerInvariant()) >= 0) continue;
+                if (Array.Exists(Roles, role => string.Equals(name, TaskName(role), StringComparison.OrdinalIgnoreCase))) continue;
                 if (IsDisabledStatus(row[2]) || names.Contains(name)) continue;
                 names.Add(name);
             }
