@@ -13,7 +13,4 @@ if ! (exec 3<> "/dev/tcp/127.0.0.1/$port") 2> /dev/null; then
 fi
 export WEATHERALARMAPP_API="http://127.0.0.1:$port"
 export PATH="$root/stubs:$PATH"
-# The program keeps the forecast hours of the machine's own date, and the stand-in's places are in
-# China: a machine without a TZ of its own is taken to be there too.
-export TZ="${TZ:-Asia/Shanghai}"
 exec mono src/bin/Debug/net48/WeatherAlarmApp.exe "$@"

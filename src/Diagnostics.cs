@@ -30,7 +30,7 @@ namespace WeatherAlarmApp
             sb.AppendLine("TEMP=" + SafeValue(() => Path.GetTempPath()));
             sb.AppendLine("EXE=" + SafeValue(() => Process.GetCurrentProcess().MainModule.FileName));
             sb.AppendLine("DataDir=" + SafeValue(() => AppConfig.DataDir));
-            sb.AppendLine("LogPath=" + AppConfig.LogPath);
+            sb.AppendLine("LogPath=" + SafeValue(() => AppConfig.LogPath));
             sb.AppendLine("");
 
             TestWrite(sb, "DataDir", SafeValue(() => AppConfig.DataDir));

@@ -76,9 +76,9 @@ namespace WeatherAlarmApp
         private static Font CreateUiFont()
         {
             // Font families are tried in order, ending with the generic sans-serif family.
-            try { return new Font("Microsoft YaHei UI", 9f); }
+            try { return new Font(new FontFamily("Microsoft YaHei UI"), 9f); }
             catch { }
-            try { return new Font("Microsoft YaHei", 9f); }
+            try { return new Font(new FontFamily("Microsoft YaHei"), 9f); }
             catch { }
             return new Font(FontFamily.GenericSansSerif, 9f);
         }

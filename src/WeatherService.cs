@@ -155,9 +155,10 @@ namespace WeatherAlarmApp
 
             if (times == null || codes == null || temps == null) throw new Exception("天气数据字段缺失");
 
-            // Only hours whose timestamp starts with the machine's local date are kept, while
-            // timezone=auto makes the API return times in the location's own zone.
-            string today = DateTime.Now.ToString("yyyy-MM-dd");
+            // Only hours whose timestamp starts with the location's date are kept: timezone=auto
+            // makes the API return times in the location's own zone, at utc_offset_seconds.
+            double utcOffset = GetDouble(resp.ContainsKey("utc_offset_seconds") ? resp["utc_offset_seconds"] : null);
+            string today = DateTime.UtcNow.AddSeconds(utcOffset).ToString("yyyy-MM-dd");
             int start = cfg.WindowStartHour, end = cfg.WindowEndHour;
 
             List<int> winCodes = new List<int>();
