@@ -842,17 +842,17 @@ namespace WeatherAlarmApp
         //  计划任务操作（需要管理员权限时以提升权限重新启动自身）
         // ------------------------------------------------------------
 
-        private bool DoOperationCore(string mode)
+        private bool DoOperationCore(string operation)
         {
             // Without admin rights, the elevated copy does the work. Its outcome is shown here
             // through ShowResult.
             if (!TaskSchedulerHelper.IsAdmin())
             {
-                return RunElevatedAndReadResult(mode);
+                return RunElevatedAndReadResult(operation);
             }
 
             string message;
-            bool ok = RunTaskOperation(mode, out message);
+            bool ok = RunTaskOperation(operation, out message);
             ShowResult(ok, message);
             return ok;
         }
@@ -860,13 +860,13 @@ namespace WeatherAlarmApp
         /// <summary>
         /// The task operation itself, done here or by the elevated copy (Program.Main).
         /// </summary>
-        internal static bool RunTaskOperation(string mode, out string message)
+        internal static bool RunTaskOperation(string operation, out string message)
         {
             // Reads the config from disk, not from the controls, so callers must save first. The
-            // elevated copy receives only the mode string.
+            // elevated copy receives only the operation string.
             AppConfig cfg = AppConfig.Load();
             bool ok;
-            switch (mode)
+            switch (operation)
             {
                 case "--install-tasks":
                     ok = TaskSchedulerHelper.Install(cfg, out message);
@@ -885,17 +885,17 @@ namespace WeatherAlarmApp
                     break;
                 default:
                     ok = false;
-                    message = "未知操作：" + mode;
+                    message = "未知操作：" + operation;
                     break;
             }
             return ok;
         }
 
         /// <summary>
-        /// Runs this same executable elevated, with the mode as its only argument, and waits for
-        /// it. The outcome comes back only through the result file.
+        /// Runs this same executable elevated, with the operation as its only argument, and waits
+        /// for it. The outcome comes back only through the result file.
         /// </summary>
-        private bool RunElevatedAndReadResult(string mode)
+        private bool RunElevatedAndReadResult(string operation)
         {
             try
             {
@@ -906,7 +906,7 @@ namespace WeatherAlarmApp
 
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = Application.ExecutablePath;
-                psi.Arguments = mode;
+                psi.Arguments = operation;
                 // The "runas" verb only takes effect through the shell, so UseShellExecute must
                 // stay true.
                 psi.UseShellExecute = true;
