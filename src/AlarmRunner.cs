@@ -503,17 +503,14 @@ namespace WeatherAlarmApp
             full.AppendLine("----------------------------------------");
             full.AppendLine("界面语音引擎：" + TtsService.GetVoiceInfoText());
 
-            if (clear != null)
+            try
             {
-                try
-                {
-                    WeatherSnapshot real = WeatherService.GetMorningWeather(cfg);
-                    full.AppendLine("实时天气（" + cfg.RegionName + "）：" + real.ToString());
-                }
-                catch (Exception ex)
-                {
-                    full.AppendLine("实时天气获取失败：" + ex.Message);
-                }
+                WeatherSnapshot real = WeatherService.GetMorningWeather(cfg);
+                full.AppendLine("实时天气（" + cfg.RegionName + "）：" + real.ToString());
+            }
+            catch (Exception ex)
+            {
+                full.AppendLine("实时天气获取失败：" + ex.Message);
             }
 
             report = full.ToString();
